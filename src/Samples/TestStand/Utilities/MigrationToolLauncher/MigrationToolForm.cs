@@ -920,7 +920,7 @@ namespace MigrationTool
 
         private static void ReleaseCOMObject<T>(ref T obj)
         {
-            if (obj != null)
+            if (obj != null && Marshal.IsComObject(obj))
                 Marshal.FinalReleaseComObject(obj);
             obj = default(T);
             // Collect ensures that pointers in the deferred destruction contexts is cleaned up.
@@ -1101,7 +1101,7 @@ namespace MigrationTool
                                     if (newText == null)
                                         newText = new StringBuilder(text);
 
-                                    newText.Remove(startPos, endPos);
+                                    newText.Remove(startPos, endPos - startPos);
                                     newText.Insert(startPos, tokenUnescapedText);
                                 }
                             }
