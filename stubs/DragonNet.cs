@@ -817,8 +817,12 @@ namespace DragonNet
             if (data.CreateInputWindow(new TIWCreate(columnId)) is CheckBoxInputWindow)
             {
                 CheckState state = (CheckState)data.GetNumericValue(new TIWValueArgs(columnId, ValueContext.Display));
-                ButtonState buttonState = state == CheckState.Checked ? ButtonState.Checked : state == CheckState.Indeterminate ? ButtonState.Checked | ButtonState.Inactive : ButtonState.Normal;
-                ControlPaint.DrawCheckBox(g, cell.X + (cell.Width - 13) / 2, cell.Y + 2, 13, 13, buttonState | ButtonState.Flat);
+                Rectangle box = new Rectangle(cell.X + (cell.Width - 13) / 2, cell.Y + 2, 13, 13);
+                ControlPaint.DrawCheckBox(g, box, (state == CheckState.Checked ? ButtonState.Checked : ButtonState.Normal) | ButtonState.Flat);
+                if (state == CheckState.Indeterminate)
+                {
+                    g.FillRectangle(SystemBrushes.ControlDarkDark, box.X + 3, box.Y + 3, box.Width - 6, box.Height - 6);
+                }
                 return;
             }
             TIWImageArgs imageArgs = new TIWImageArgs(columnId);
