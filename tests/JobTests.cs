@@ -1,0 +1,444 @@
+using System;
+using System.Diagnostics;
+using System.Drawing;
+using System.Drawing.Drawing2D;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using DragonNet;
+using Xunit;
+using static MigrationTool.Tests.TestMachine;
+
+namespace MigrationTool.Tests
+{
+    /// <summary>
+    /// One test a job of ../shared/jobs.md, through the tool as Program and MigrationToolAppContext join it.
+    /// </summary>
+    public class JobTests
+    {
+        private const int CheckBoxColumn = 0, FilesColumn = 1, SinceInstallColumn = 2, ActionColumn = 3, ConflictsColumn = 4;
+
+        public JobTests()
+        {
+            Reset();
+        }
+
+        [Fact]
+        public void Job01_VersionDialogListsVersionsFrom2010To2021NewestFirst()
+        {
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                var versions = tool.Versions.VersionsCombo.Items.Cast<TSVersion>().ToList();
+                Assert.Equal(new[] { "2019", "2010" }, versions.Select(v => v.DisplayVersion).Distinct());
+                Assert.Equal(versions.Select(v => v.Version), versions.OrderByDescending(v => new Version(v.Version)).Select(v => v.Version));
+                Assert.Same(versions[0], tool.Versions.VersionsCombo.SelectedItem);
+            });
+        }
+
+        [Fact]
+        public void Job01_NoSourceVersionSaysSoAndEnds()
+        {
+            var registered = TSVersion.SupportedSourceVersions.ToList();
+            TSVersion.SupportedSourceVersions.Clear();
+            try
+            {
+                Gui.Run(gui =>
+                {
+                    MigrationToolAppContext context = new MigrationToolAppContext();
+                    Assert.True(gui.RunsToEnd(context, () => { }));
+                    Assert.Equal("No TestStand version from 2010 to before TestStand " + Target + " is installed. There are no files to migrate.", gui.Messages.Single());
+                });
+            }
+            finally
+            {
+                TSVersion.SupportedSourceVersions.AddRange(registered);
+            }
+        }
+
+        [Fact]
+        public void Job02_NextShowsProgressUntilTheMainWindowAndBackReturns()
+        {
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Select(Source2019);
+                tool.Versions.NextButton.PerformClick();
+                Assert.True(tool.Progress.Visible);
+                Assert.False(tool.Versions.Visible);
+                Assert.Equal("Analyzing the TestStand " + Source2019 + " files and computing checksums...", tool.Progress.mProgressBarLabel.Text);
+                gui.Until(() => tool.Main.Visible, "the main window");
+                Assert.Equal(100, tool.Progress.progressBar.Value);
+                Assert.False(tool.Progress.Visible);
+            });
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Versions.NextButton.PerformClick();
+                tool.Progress.backButton.PerformClick();
+                gui.Until(() => tool.Versions.Visible, "the version dialog");
+                Assert.False(tool.Progress.Visible);
+                Assert.False(tool.Main.Visible);
+                Assert.Equal(0, tool.Progress.progressBar.Value);
+            });
+        }
+
+        [Fact]
+        public void Job03_MainWindowShowsStatusActionsConflictsAndDefaultChecks()
+        {
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan(Source2019);
+                tool.Main.AdvancedView = true;
+                Assert.Equal(new[] { "TestStandPublic", "CommonAppData", "LocalAppData" }, tool.Root.File.Files.Select(f => f.FileName));
+                Assert.Null(tool.Row("TestStandPublic/Examples"));
+                Assert.Equal("Modified", tool.Cell("TestStandPublic/Components/Models/a.txt", SinceInstallColumn));
+                Assert.Equal("Identical", tool.Cell("TestStandPublic/Components/b.seq", SinceInstallColumn));
+                Assert.Equal("New", tool.Cell("TestStandPublic/Components/new.txt", SinceInstallColumn));
+                Assert.Equal("Overwrite read-only", tool.Cell("TestStandPublic/Components/Models/a.txt", ActionColumn));
+                Assert.Equal("Copy", tool.Cell("TestStandPublic/Components/new.txt", ActionColumn));
+                Assert.Equal("", tool.Cell("TestStandPublic/Components/b.seq", ActionColumn));
+                Assert.Equal(CheckState.Checked, tool.Row("TestStandPublic/Components/new.txt").File.CheckState);
+                Assert.Equal(CheckState.Unchecked, tool.Row("TestStandPublic/Components/c.seq").File.CheckState);
+                Assert.Equal("1 conflict(s)", tool.Cell("TestStandPublic/Components/c.seq", ConflictsColumn));
+                Assert.Equal("", tool.Cell("TestStandPublic/Components/b.seq", ConflictsColumn));
+                bool hatch;
+                HatchStyle style;
+                Assert.Equal(Color.LightPink, tool.Row("TestStandPublic/Components/c.seq").GetBackgroundColor(ConflictsColumn, out hatch, out style));
+                string pane = ((RichTextBox)Get(tool.Main, "mInstructionsRichTextBox")).Text;
+                Assert.Contains("C2021\nFiles:\nTestStandPublic/Components/c.seq\n", pane);
+                Assert.DoesNotContain("C2019", pane);
+            });
+        }
+
+        [Fact]
+        public void Job03_MissingChecksumFileIsReported()
+        {
+            File.Delete(ChecksumFile);
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan(Source2019);
+                Assert.Equal("The checksum file " + ChecksumFile + " is missing. The utility cannot tell which files changed since install.", gui.Messages.Single());
+                Assert.Equal("Unknown", tool.Cell("TestStandPublic/Components/new.txt", SinceInstallColumn));
+            });
+        }
+
+        [Fact]
+        public void Job04_HideUnmodifiedFilesSwitchesTreesKeepingSelectionAndExpansion()
+        {
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan(Source2019);
+                CheckBox hide = (CheckBox)Get(tool.Main, "mHideUnmodifiedFilesCheckBox");
+                Assert.True(hide.Checked);
+                Assert.Null(tool.Row("TestStandPublic/Identical/i.txt"));
+                Assert.Null(tool.Row("TestStandPublic/Components/b.seq"));
+                tool.Click("TestStandPublic/Components/c.seq", FilesColumn);
+                Call(hide, "OnClick", EventArgs.Empty);
+                Assert.True(tool.Main.AdvancedView);
+                Assert.True(((MigrationToolForm.MigrationData)tool.Tree.GetRowData(tool.Tree.SelectedRows.Single())).File.FileName == "c.seq");
+                Assert.True(tool.Row("TestStandPublic/Components").IsExpanded());
+                Assert.NotNull(tool.Row("TestStandPublic/Identical/i.txt"));
+                Assert.NotNull(tool.Row("TestStandPublic/Components/b.seq"));
+                Call(hide, "OnClick", EventArgs.Empty);
+                Assert.False(tool.Main.AdvancedView);
+                Assert.Null(tool.Row("TestStandPublic/Components/b.seq"));
+            });
+        }
+
+        [Fact]
+        public void Job05_CheckingFilesAndFoldersUpdatesMixedStateActionsAndConflicts()
+        {
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan(Source2019);
+                tool.Main.AdvancedView = true;
+                tool.Click("TestStandPublic/Components/b.seq", CheckBoxColumn);
+                Assert.Equal(CheckState.Checked, tool.Row("TestStandPublic/Components/b.seq").File.CheckState);
+                Assert.Equal("Overwrite", tool.Cell("TestStandPublic/Components/b.seq", ActionColumn));
+                Assert.Equal((long)CheckState.Indeterminate, tool.Row("TestStandPublic/Components").GetNumericValue(new TIWValueArgs(CheckBoxColumn, ValueContext.Display)));
+                Assert.Contains("TestStandPublic/Components/b.seq", ((RichTextBox)Get(tool.Main, "mInstructionsRichTextBox")).Text);
+                tool.Click("TestStandPublic/Components", CheckBoxColumn);
+                Assert.Equal(CheckState.Unchecked, tool.Row("TestStandPublic/Components/new.txt").File.CheckState);
+                Assert.Equal("", tool.Cell("TestStandPublic/Components/new.txt", ActionColumn));
+                tool.Click("TestStandPublic/Components", CheckBoxColumn);
+                Assert.Equal(CheckState.Checked, tool.Row("TestStandPublic/Components/c.seq").File.CheckState);
+                Assert.Equal(CheckState.Checked, tool.Row("TestStandPublic").File.CheckState);
+            });
+        }
+
+        [Fact]
+        public void Job06_ContextMenuAndCtrlCCopyPathsAndExploreStartsExplorer()
+        {
+            string bin = Path.Combine(Root, "bin");
+            Write(Path.Combine(bin, "explorer"), "#!/bin/sh\necho \"$@\" > \"" + bin + "/explorer.log\"\n");
+            Run("chmod", "+x \"" + bin + "/explorer\"");
+            string path = Environment.GetEnvironmentVariable("PATH");
+            Environment.SetEnvironmentVariable("PATH", bin + ":" + path);
+            try
+            {
+                Gui.Run(gui =>
+                {
+                    Tool tool = new Tool(gui);
+                    tool.Scan(Source2019);
+                    tool.Click("TestStandPublic/Components/new.txt", FilesColumn);
+                    TIWMenuAttributes menu = new TIWMenuAttributes();
+                    tool.Row("TestStandPublic/Components/new.txt").GetContextMenu(menu);
+                    Assert.Equal(new[] { "Copy Source Path", "Copy Destination Path", "-", "Explore Source Path", "Explore Destination Path" }, menu.menu.MenuItems.Cast<MenuItem>().Select(m => m.Text));
+                    Assert.False(menu.menu.MenuItems[4].Enabled);
+                    menu.menu.MenuItems[1].PerformClick();
+                    Assert.Equal(Public(Target) + "/Components/new.txt", Clipboard.GetText());
+                    Call(tool.Tree, "OnKeyDown", new KeyEventArgs(Keys.Control | Keys.C));
+                    Assert.Equal(Public(Source2019) + "/Components/new.txt", Clipboard.GetText());
+                    menu.menu.MenuItems[3].PerformClick();
+                    gui.Until(() => File.Exists(bin + "/explorer.log") && File.ReadAllText(bin + "/explorer.log").Length > 0, "explorer");
+                    Assert.Equal("/e,/select," + Public(Source2019) + "/Components/new.txt\n", File.ReadAllText(bin + "/explorer.log"));
+                });
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("PATH", path);
+            }
+        }
+
+        [Fact]
+        public void Job07_BrowseButtonPutsTheChosenFolderInTheTextBox()
+        {
+            string chosen = Path.Combine(Root, "Backups", "chosen");
+            Directory.CreateDirectory(Path.Combine(chosen, "inner"));
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan(Source2019);
+                TextBox backupPath = (TextBox)Get(tool.Main, "mBackupPathTextBox");
+                backupPath.Text = Path.Combine(chosen, "inner");
+                gui.OtherDialog = dialog =>
+                {
+                    TreeView tree = Descendants(dialog).OfType<TreeView>().Single();
+                    tree.SelectedNode = tree.SelectedNode.Parent;
+                    Descendants(dialog).OfType<Button>().Single(b => b.DialogResult == DialogResult.OK || b.Text == "OK").PerformClick();
+                };
+                ((Button)Get(tool.Main, "mBackupBrowseButton")).PerformClick();
+                Assert.Equal(chosen, backupPath.Text);
+            });
+        }
+
+        private static System.Collections.Generic.IEnumerable<Control> Descendants(Control control)
+        {
+            return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(Descendants(c)));
+        }
+
+        [Fact]
+        public void Job08_MigrateBacksUpCopiesRedirectsAndReports()
+        {
+            string longName = new string('x', 200) + ".txt";
+            Write(Public(Target) + "/" + longName, "long");
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan(Source2019);
+                object before = tool.Tree.RootObject;
+                gui.Answer = text => text.Contains("view the migration report") ? DialogResult.No : DialogResult.Yes;
+                tool.Migrate(Path.Combine(Root, "Backups"));
+                Assert.Equal(2, gui.Messages.Count);
+                Assert.StartsWith("Migrating overwrites 1 read-only file(s) in TestStand " + Target + ". Continue?\n\n" + Public(Target) + "/Components/Models/a.txt", gui.Messages[0]);
+                Assert.Equal("The migration completed successfully.\r\n\r\nDo you want to view the migration report?", gui.Messages[1]);
+                Assert.NotSame(before, tool.Tree.RootObject);
+            });
+            string backup = Directory.GetDirectories(Path.Combine(Root, "Backups")).Single();
+            Assert.Equal("same", File.ReadAllText(backup + "/TestStandPublic/Components/b.seq"));
+            string[] restore = File.ReadAllLines(backup + "/Restore TestStand " + Target + ".bat");
+            Assert.Equal("RD /S/Q \"" + Public(Target) + "\"", restore[1]);
+            Assert.Equal("XCOPY /E/C/I/G/H/R/K/Y \"" + backup + "/TestStandPublic\" \"" + Public(Target) + "\"", restore[2]);
+            Assert.Equal("echo f | XCOPY /E/C/I/G/H/R/K/Y \"" + backup + "/FilesForAutomatedScriptUseOnly/0\" \"" + Public(Target) + "/" + longName + "\"", restore.Last());
+            Assert.Equal("changed", File.ReadAllText(Public(Target) + "/Components/Models/a.txt"));
+            string step = File.ReadAllText(Public(Target) + "/Components/po.seq");
+            Assert.Contains("String Path = \"" + Public(Target) + "/Components/b.seq\"", step);
+            Assert.Contains("String Other = \"" + Public(Source2019) + "X/b.seq\"", step);
+            Assert.Contains("Locals.x = \\\"" + Public(Target) + "/Components\\\" + @\\\"" + Public(Target) + "/Components/c.seq\\\"", step);
+            string testExec = File.ReadAllText(CommonAppData(Target) + "/Cfg/TestExec.ini");
+            Assert.Contains("String [0] = \"%TestStandPublic%Components/b.seq\"", testExec);
+            Assert.Contains("String [1] = \"%TestStand%Cfg/Types.ini\"", testExec);
+            string report = File.ReadAllText(backup + "/MigrationReport.txt");
+            Assert.StartsWith("The migration completed successfully.", report);
+            Assert.Contains("Migrated files:\r\n", report);
+            Assert.Contains("Files with redirected absolute paths:\r\n" + Public(Target) + "/Components/po.seq\r\n" + CommonAppData(Target) + "/Cfg/TestExec.ini\r\n", report);
+            Assert.Contains("Overwritten read-only files:\r\n" + Public(Target) + "/Components/Models/a.txt", report);
+        }
+
+        [Fact]
+        public void Job08_MigrationRefusalsAndProcessModelWarning()
+        {
+            Write(Public(Source2019) + "/Components/SequentialModel.seq", "model");
+            string sleeper = Path.Combine(Root, "SeqEdit");
+            File.Copy("/bin/sleep", sleeper);
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan(Source2019);
+                gui.Answer = text => DialogResult.No;
+                tool.Migrate("relative/backups");
+                Assert.Equal("The backup location is not a valid absolute path.", gui.Messages.Last());
+                using (Process seqEdit = Process.Start(sleeper, "30"))
+                {
+                    tool.Migrate(Path.Combine(Root, "Backups"));
+                    seqEdit.Kill();
+                }
+                Assert.Equal("Close the TestStand Sequence Editor before you migrate files.", gui.Messages.Last());
+                tool.Migrate(Path.Combine(Root, "Backups"));
+                Assert.Equal("These process model files are migrated without their model support files ModelSupport.seq and ModelSupport2.dll:\n"
+                    + "    TestStandPublic/Components/SequentialModel.seq\r\n\r\nDo you want to continue?\r\n", gui.Messages.Last());
+                Assert.False(Directory.Exists(Path.Combine(Root, "Backups")));
+                tool.Root.File.CheckState = CheckState.Unchecked;
+                tool.Migrate(Path.Combine(Root, "Backups"));
+                Assert.Equal("Select at least one file to migrate.", gui.Messages.Last());
+            });
+        }
+
+        [Fact]
+        public void Job09_Legacy2010ReportOptionsConvertIntoResultProcessing()
+        {
+            string options = CommonAppData("2010") + "/Cfg/TestStandModelReportOptions.ini";
+            Write(options, "Container ReportOptions {\n    String Directory = \"" + CommonAppData("2010") + "/Reports\"\n}\n");
+            Write(Path.Combine(Program.CheckSumDir, "TestStand 4.5.0 Public Files Checksums.txt"), "");
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan("2010" + Bitness);
+                MigrationToolForm.MigrationData row = tool.Row("CommonAppData/Cfg/TestStandModelReportOptions.ini");
+                Assert.Equal("Both", tool.Cell("CommonAppData/Cfg/TestStandModelReportOptions.ini", ActionColumn));
+                var dropDown = (VariableComboBoxInputWindow)row.CreateInputWindow(new TIWCreate(ActionColumn));
+                Assert.Equal(new[] { "Both", "Migrate to new options", "Copy to legacy options" }, dropDown.Items.Select(i => i.Text));
+                row.SetObjectValue(new TIWValueArgs(ActionColumn, ValueContext.Display), dropDown.Items[1].Value);
+                Assert.Equal("Migrate to new options", tool.Cell("CommonAppData/Cfg/TestStandModelReportOptions.ini", ActionColumn));
+                gui.Answer = text => DialogResult.No;
+                tool.Migrate(Path.Combine(Root, "Backups"));
+            });
+            string resultProcessing = File.ReadAllText(CommonAppData(Target) + "/Cfg/ModelPlugins/ResultProcessing.cfg");
+            Assert.Contains("Container Migrated from TestStand 2010" + Bitness + " {", resultProcessing);
+            Assert.Contains("String Directory = \"" + CommonAppData(Target) + "/Reports\"", resultProcessing);
+            Assert.False(File.Exists(CommonAppData(Target) + "/Cfg/TestStandModelReportOptions.ini"));
+            string report = File.ReadAllText(Directory.GetFiles(Path.Combine(Root, "Backups"), "MigrationReport.txt", SearchOption.AllDirectories).Single());
+            Assert.Contains("Migrated configurations:\r\n" + options + " was migrated to the configuration \"Report Options\" of the set \"Migrated from TestStand 2010" + Bitness + "\".", report);
+        }
+
+        [Fact]
+        public void Job10_ComputeCheckSumsWritesTheChecksumFileAndEnds()
+        {
+            string toolDir = Path.Combine(Root, "tool");
+            Directory.CreateDirectory(Path.Combine(toolDir, "bin"));
+            foreach (string file in new[] { "MigrationTool.exe", "TestStandStubs.dll", "libTEFwk.so", "MigrationToolStrings.ini" })
+            {
+                File.Copy(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, file), Path.Combine(toolDir, "bin", file));
+            }
+            foreach (string bitness in new[] { " (32-bit)", " (64-bit)" })
+            {
+                Write(Public("2019" + bitness) + "/Components/b.seq", "same");
+                Write(Public("2019" + bitness) + "/Examples/x.txt", "example");
+                Write(CommonAppData("2019" + bitness) + "/Cfg/TestExec.ini", "ini");
+                Write(LocalAppData("2019" + bitness) + "/SeqEdit.xml", "<layout/>");
+            }
+            using (Process tool = Process.Start(new ProcessStartInfo("mono", "\"" + toolDir + "/bin/MigrationTool.exe\" -ComputeCheckSums") { UseShellExecute = false }))
+            {
+                Process xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name \"Migration Utility\" getwindowgeometry --shell") { UseShellExecute = false, RedirectStandardOutput = true });
+                var geometry = xdotool.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Contains("=")).ToDictionary(l => l.Split('=')[0], l => int.Parse(l.Split('=')[1]));
+                Run("xdotool", "mousemove " + (geometry["X"] + 230) + " " + (geometry["Y"] + 100) + " click 1");
+                Assert.True(tool.WaitForExit(30000), "the tool did not end");
+            }
+            string checksums = File.ReadAllText(Directory.GetFiles(toolDir, "TestStand 19.0 (*) Public Files Checksums.txt").Single());
+            Assert.Contains("TestStandPublic/Components/b.seq|" + Md5("same") + "\n", checksums);
+            Assert.DoesNotContain("Examples", checksums);
+            Assert.DoesNotContain("TestExec.ini", checksums);
+            Assert.DoesNotContain("SeqEdit.xml", checksums);
+        }
+
+        [Fact]
+        public void Job11_RelocatedCfgFolderIsNamedInAWarning()
+        {
+            string elsewhere = Path.Combine(Root, "Elsewhere", "Cfg");
+            Environment.SetEnvironmentVariable("TESTSTAND_CFG_DIR", elsewhere);
+            Gui.Run(gui =>
+            {
+                new Tool(gui).Scan(Source2019);
+                gui.Until(() => gui.Messages.Count > 0, "the warning");
+                Assert.Equal("The TestStand " + Source2019 + " configuration folder is not in its default location:\n    " + elsewhere + "\n\n"
+                    + "It is not inside the folders this utility migrates:\n    " + Public(Source2019) + "\n    " + CommonAppData(Source2019) + "\n    " + LocalAppData(Source2019) + "\n\n\n"
+                    + "Copy the files of the relocated configuration folder to TestStand " + Target + " yourself.", gui.Messages.Single());
+            });
+            Environment.SetEnvironmentVariable("TESTSTAND_CFG_DIR", CommonAppData(Source2019) + "/Moved/Cfg");
+            Gui.Run(gui =>
+            {
+                new Tool(gui).Scan(Source2019);
+                gui.Until(() => gui.Messages.Count > 0, "the warning");
+                Assert.DoesNotContain("It is not inside", gui.Messages.Single());
+            });
+        }
+
+        [Fact]
+        public void Job12_HelpButtonsAndF1AskForTopic9960()
+        {
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Versions.mHelpButton.PerformClick();
+                Call(tool.Versions, "OnHelpRequested", new HelpEventArgs(Point.Empty));
+                tool.Progress.mHelpButton.PerformClick();
+                Call(tool.Progress, "OnHelpRequested", new HelpEventArgs(Point.Empty));
+                tool.Scan(Source2019);
+                tool.Main.mHelpButton.PerformClick();
+                Call(tool.Main, "OnHelpRequested", new HelpEventArgs(Point.Empty));
+                Assert.Equal(Enumerable.Repeat("TestStand help topic 9960", 6), gui.Messages);
+            });
+        }
+
+        [Fact]
+        public void Job13_CancelOrClosingAnyWindowEndsTheProgram()
+        {
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                Assert.True(gui.RunsToEnd(tool.Context, () => tool.Versions.cancelButton.PerformClick()));
+            });
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                Assert.True(gui.RunsToEnd(tool.Context, () =>
+                {
+                    tool.Versions.NextButton.PerformClick();
+                    tool.Progress.Close();
+                }));
+                Assert.False(tool.Main.Visible);
+            });
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan(Source2019);
+                Assert.True(gui.RunsToEnd(tool.Context, () => tool.Main.Close()));
+            });
+        }
+
+        [Fact]
+        public void Job14_EveryWindowTextIsTranslatedWithTheVersionsFilledIn()
+        {
+            Gui.Run(gui =>
+            {
+                Tool tool = new Tool(gui);
+                tool.Scan(Source2019);
+                Assert.Equal("TestStand " + Target + " Migration Utility", tool.Versions.Text);
+                Assert.Equal("Files to copy from TestStand " + Source2019 + " to TestStand " + Target, ((GroupBox)Get(tool.Main, "groupBox1")).Text);
+                Assert.Equal(new[] { "", "Files", "Since Install", "Migration Action", "Conflicts" }, tool.Tree.Columns.Select(c => c.Name));
+                foreach (Form form in new Form[] { tool.Versions, tool.Progress, tool.Main })
+                {
+                    foreach (Control control in new[] { form }.Concat(Descendants(form)))
+                    {
+                        Assert.DoesNotMatch("^[A-Z_&]{3,}$|%", control.Text);
+                    }
+                }
+            });
+        }
+    }
+}
