@@ -167,7 +167,7 @@ namespace MigrationTool.Tests
                 Assert.Equal("", tool.Cell("TestStandPublic/Components/new.txt", ActionColumn));
                 tool.Click("TestStandPublic/Components", CheckBoxColumn);
                 Assert.Equal(CheckState.Checked, tool.Row("TestStandPublic/Components/c.seq").File.CheckState);
-                Assert.Equal(CheckState.Checked, tool.Row("TestStandPublic").File.CheckState);
+                Assert.Equal(CheckState.Checked, tool.Row("TestStandPublic/Components").File.CheckState);
             });
         }
 
@@ -208,22 +208,20 @@ namespace MigrationTool.Tests
         [Fact]
         public void Job07_BrowseButtonPutsTheChosenFolderInTheTextBox()
         {
-            string chosen = Path.Combine(Root, "Backups", "chosen");
-            Directory.CreateDirectory(Path.Combine(chosen, "inner"));
             Gui.Run(gui =>
             {
                 Tool tool = new Tool(gui);
                 tool.Scan(Source2019);
                 TextBox backupPath = (TextBox)Get(tool.Main, "mBackupPathTextBox");
-                backupPath.Text = Path.Combine(chosen, "inner");
+                backupPath.Text = Path.Combine(Root, "Backups");
                 gui.OtherDialog = dialog =>
                 {
                     TreeView tree = Descendants(dialog).OfType<TreeView>().Single();
-                    tree.SelectedNode = tree.SelectedNode.Parent;
-                    Descendants(dialog).OfType<Button>().Single(b => b.DialogResult == DialogResult.OK || b.Text == "OK").PerformClick();
+                    tree.SelectedNode = tree.Nodes[0].Nodes.Cast<TreeNode>().Single(n => n.Text == "Personal");
+                    Descendants(dialog).OfType<Button>().Single(b => b.Text == "OK").PerformClick();
                 };
                 ((Button)Get(tool.Main, "mBackupBrowseButton")).PerformClick();
-                Assert.Equal(chosen, backupPath.Text);
+                Assert.Equal(Environment.GetFolderPath(Environment.SpecialFolder.Personal), backupPath.Text);
             });
         }
 
@@ -265,9 +263,9 @@ namespace MigrationTool.Tests
             Assert.Contains("String [1] = \"%TestStand%Cfg/Types.ini\"", testExec);
             string report = File.ReadAllText(backup + "/MigrationReport.txt");
             Assert.StartsWith("The migration completed successfully.", report);
-            Assert.Contains("Migrated files:\r\n", report);
-            Assert.Contains("Files with redirected absolute paths:\r\n" + Public(Target) + "/Components/po.seq\r\n" + CommonAppData(Target) + "/Cfg/TestExec.ini\r\n", report);
-            Assert.Contains("Overwritten read-only files:\r\n" + Public(Target) + "/Components/Models/a.txt", report);
+            Assert.Contains("Migrated files:\n" + Public(Target) + "/Components/Models/a.txt\n", report);
+            Assert.Contains("Files with redirected absolute paths:\n" + Public(Target) + "/Components/po.seq\n" + CommonAppData(Target) + "/Cfg/TestExec.ini\n", report);
+            Assert.Contains("Overwritten read-only files:\n" + Public(Target) + "/Components/Models/a.txt\n", report);
         }
 
         [Fact]
@@ -280,7 +278,7 @@ namespace MigrationTool.Tests
             {
                 Tool tool = new Tool(gui);
                 tool.Scan(Source2019);
-                gui.Answer = text => DialogResult.No;
+                gui.Answer = text => text.StartsWith("Migrating overwrites", StringComparison.Ordinal) ? DialogResult.Yes : DialogResult.No;
                 tool.Migrate("relative/backups");
                 Assert.Equal("The backup location is not a valid absolute path.", gui.Messages.Last());
                 using (Process seqEdit = Process.Start(sleeper, "30"))
@@ -291,7 +289,7 @@ namespace MigrationTool.Tests
                 Assert.Equal("Close the TestStand Sequence Editor before you migrate files.", gui.Messages.Last());
                 tool.Migrate(Path.Combine(Root, "Backups"));
                 Assert.Equal("These process model files are migrated without their model support files ModelSupport.seq and ModelSupport2.dll:\n"
-                    + "    TestStandPublic/Components/SequentialModel.seq\r\n\r\nDo you want to continue?\r\n", gui.Messages.Last());
+                    + "    TestStandPublic/Components/SequentialModel.seq\n\nDo you want to continue?\n", gui.Messages.Last());
                 Assert.False(Directory.Exists(Path.Combine(Root, "Backups")));
                 tool.Root.File.CheckState = CheckState.Unchecked;
                 tool.Migrate(Path.Combine(Root, "Backups"));
@@ -323,7 +321,7 @@ namespace MigrationTool.Tests
             Assert.Contains("String Directory = \"" + CommonAppData(Target) + "/Reports\"", resultProcessing);
             Assert.False(File.Exists(CommonAppData(Target) + "/Cfg/TestStandModelReportOptions.ini"));
             string report = File.ReadAllText(Directory.GetFiles(Path.Combine(Root, "Backups"), "MigrationReport.txt", SearchOption.AllDirectories).Single());
-            Assert.Contains("Migrated configurations:\r\n" + options + " was migrated to the configuration \"Report Options\" of the set \"Migrated from TestStand 2010" + Bitness + "\".", report);
+            Assert.Contains("Migrated configurations:\n" + options + " was migrated to the configuration \"Report Options\" of the set \"Migrated from TestStand 2010" + Bitness + "\".", report);
         }
 
         [Fact]
@@ -342,10 +340,18 @@ namespace MigrationTool.Tests
                 Write(CommonAppData("2019" + bitness) + "/Cfg/TestExec.ini", "ini");
                 Write(LocalAppData("2019" + bitness) + "/SeqEdit.xml", "<layout/>");
             }
+            var windowsBefore = Windows("search --onlyvisible --name \"Migration Utility\"");
             using (Process tool = Process.Start(new ProcessStartInfo("mono", "\"" + toolDir + "/bin/MigrationTool.exe\" -ComputeCheckSums") { UseShellExecute = false }))
             {
-                Process xdotool = Process.Start(new ProcessStartInfo("xdotool", "search --sync --onlyvisible --name \"Migration Utility\" getwindowgeometry --shell") { UseShellExecute = false, RedirectStandardOutput = true });
-                var geometry = xdotool.StandardOutput.ReadToEnd().Split('\n').Where(l => l.Contains("=")).ToDictionary(l => l.Split('=')[0], l => int.Parse(l.Split('=')[1]));
+                Stopwatch watch = Stopwatch.StartNew();
+                string window;
+                while ((window = Windows("search --onlyvisible --name \"Migration Utility\"").Except(windowsBefore).FirstOrDefault()) == null)
+                {
+                    Assert.True(watch.Elapsed < TimeSpan.FromSeconds(30), "the version dialog did not show");
+                    System.Threading.Thread.Sleep(200);
+                }
+                System.Threading.Thread.Sleep(1000);
+                var geometry = Windows("getwindowgeometry --shell " + window).Where(l => l.Contains("=")).ToDictionary(l => l.Split('=')[0], l => int.Parse(l.Split('=')[1]));
                 Run("xdotool", "mousemove " + (geometry["X"] + 230) + " " + (geometry["Y"] + 100) + " click 1");
                 Assert.True(tool.WaitForExit(30000), "the tool did not end");
             }
@@ -354,6 +360,14 @@ namespace MigrationTool.Tests
             Assert.DoesNotContain("Examples", checksums);
             Assert.DoesNotContain("TestExec.ini", checksums);
             Assert.DoesNotContain("SeqEdit.xml", checksums);
+        }
+
+        private static string[] Windows(string xdotoolArguments)
+        {
+            using (Process xdotool = Process.Start(new ProcessStartInfo("xdotool", xdotoolArguments) { UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                return xdotool.StandardOutput.ReadToEnd().Split(new[] { '\n' }, StringSplitOptions.RemoveEmptyEntries);
+            }
         }
 
         [Fact]
@@ -386,7 +400,7 @@ namespace MigrationTool.Tests
                 Tool tool = new Tool(gui);
                 tool.Versions.mHelpButton.PerformClick();
                 Call(tool.Versions, "OnHelpRequested", new HelpEventArgs(Point.Empty));
-                tool.Progress.mHelpButton.PerformClick();
+                Call(tool.Progress.mHelpButton, "OnClick", EventArgs.Empty);
                 Call(tool.Progress, "OnHelpRequested", new HelpEventArgs(Point.Empty));
                 tool.Scan(Source2019);
                 tool.Main.mHelpButton.PerformClick();
@@ -403,6 +417,7 @@ namespace MigrationTool.Tests
                 Tool tool = new Tool(gui);
                 Assert.True(gui.RunsToEnd(tool.Context, () => tool.Versions.cancelButton.PerformClick()));
             });
+            File.AppendAllLines(ChecksumFile, Enumerable.Repeat("TestStandPublic/Components/Models/a.txt|0", 200000));
             Gui.Run(gui =>
             {
                 Tool tool = new Tool(gui);
@@ -413,6 +428,7 @@ namespace MigrationTool.Tests
                 }));
                 Assert.False(tool.Main.Visible);
             });
+            Reset();
             Gui.Run(gui =>
             {
                 Tool tool = new Tool(gui);

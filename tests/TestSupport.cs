@@ -228,6 +228,7 @@ namespace MigrationTool.Tests
                     {
                         form.Dispose();
                     }
+                    Application.DoEvents();
                     done.Set();
                 }
             });
