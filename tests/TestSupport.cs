@@ -38,6 +38,13 @@ namespace MigrationTool.Tests
             {
                 Directory.Delete(Root, true);
             }
+            AppDomain.CurrentDomain.ProcessExit += delegate
+            {
+                foreach (string file in Directory.GetFiles(Program.CheckSumDir, "TestStand *.*").Where(f => f.EndsWith(" Checksums.txt") || f.EndsWith(" Conflicts.xml")))
+                {
+                    File.Delete(file);
+                }
+            };
             Environment.SetEnvironmentVariable("TESTSTAND_ROOT", Root);
             Environment.SetEnvironmentVariable("MONO_REGISTRY_PATH", Path.Combine(Root, "registry"));
             foreach (string version in new[] { "21.0.0 2021", "19.0.0 2019", "4.5.0 2010", "3.5.0 3.5", "22.0.0 2022" })
