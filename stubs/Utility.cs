@@ -3,6 +3,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Security.Cryptography;
 using System.Windows.Forms;
 using NationalInstruments.TestStand.Interop.API;
@@ -40,7 +41,29 @@ namespace NationalInstruments.TestStand.Utility
     {
         public static void Run(ApplicationContext context)
         {
+            Application.AddMessageFilter(new HelpKeyFilter());
             Application.Run(context);
+        }
+
+        /// <summary>
+        /// Mono on X11 does not turn F1 into a help request as Windows does: this raises HelpRequested
+        /// on the form of the control that has the focus.
+        /// </summary>
+        private class HelpKeyFilter : IMessageFilter
+        {
+            private const int WM_KEYDOWN = 0x100;
+
+            public bool PreFilterMessage(ref Message m)
+            {
+                Control control = Control.FromHandle(m.HWnd);
+                Form form = control == null ? null : control.FindForm();
+                if (m.Msg != WM_KEYDOWN || (Keys)(int)m.WParam != Keys.F1 || form == null)
+                {
+                    return false;
+                }
+                typeof(Control).GetMethod("OnHelpRequested", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(form, new object[] { new HelpEventArgs(Control.MousePosition) });
+                return true;
+            }
         }
     }
 
