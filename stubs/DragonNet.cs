@@ -619,7 +619,7 @@ namespace DragonNet
             }
             set
             {
-                mScrollBar.Value = Math.Max(mScrollBar.Minimum, Math.Min(value.Y, mScrollBar.Maximum));
+                mScrollBar.Value = Math.Max(mScrollBar.Minimum, Math.Min(value.Y, mScrollBar.Maximum - mScrollBar.LargeChange + 1));
             }
         }
 
@@ -789,9 +789,10 @@ namespace DragonNet
             bool useHatchBrush;
             HatchStyle hatchStyle;
             Color background = data.GetBackgroundColor(columnId, out useHatchBrush, out hatchStyle);
+            bool highlighted = selected && background.IsEmpty;
             if (background.IsEmpty)
             {
-                background = selected ? SystemColors.Highlight : BackColor;
+                background = highlighted ? SystemColors.Highlight : BackColor;
             }
             using (Brush brush = useHatchBrush ? (Brush)new HatchBrush(hatchStyle, SystemColors.ControlDark, background) : new SolidBrush(background))
             {
@@ -839,7 +840,7 @@ namespace DragonNet
                 }
             }
             string text = data.GetStringValue(new TIWValueArgs(columnId, ValueContext.Display));
-            Brush textBrush = selected ? SystemBrushes.HighlightText : SystemBrushes.WindowText;
+            Brush textBrush = highlighted ? SystemBrushes.HighlightText : SystemBrushes.WindowText;
             g.DrawString(text, Font, textBrush, new Rectangle(x, cell.Y, Math.Max(cell.Right - x - 2, 0), cell.Height), format);
         }
 
