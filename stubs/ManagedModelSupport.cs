@@ -92,7 +92,7 @@ namespace ManagedModelSupport
             if (!File.Exists(path))
             {
                 Directory.CreateDirectory(Path.GetDirectoryName(path));
-                File.WriteAllText(path, "TestStand Property Object File: PropertyObjectFileType_Generic\r\n");
+                File.WriteAllText(path, PropertyObjectText.Marker + PropertyObjectFileTypes.PropertyObjectFileType_Generic + "\r\n");
             }
             bool updateWritten;
             PropertyObjectFile file = engine.ReadPropertyObjectFile(path, out updateWritten, TypeConflictHandlerTypes.LoadAllTypes, 0);

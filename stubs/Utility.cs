@@ -93,12 +93,17 @@ namespace NationalInstruments.TestStand.Utility
         public static string RStringReplace(Engine engine, string category, string tag, Dictionary<string, string> replacements, params object[] args)
         {
             object found;
-            string text = engine.GetResourceString(category, tag, tag, out found);
+            string text = ApplyReplacements(engine.GetResourceString(category, tag, tag, out found), replacements);
+            return args.Length > 0 ? string.Format(text, args) : text;
+        }
+
+        private static string ApplyReplacements(string text, Dictionary<string, string> replacements)
+        {
             foreach (KeyValuePair<string, string> replacement in replacements)
             {
                 text = text.Replace(replacement.Key, replacement.Value);
             }
-            return args.Length > 0 ? string.Format(text, args) : text;
+            return text;
         }
 
         /// <summary>
@@ -111,11 +116,7 @@ namespace NationalInstruments.TestStand.Utility
             string text = engine.GetResourceString(category, control.Text.Replace("&", ""), null, out found);
             if ((bool)found)
             {
-                foreach (KeyValuePair<string, string> replacement in replacements)
-                {
-                    text = text.Replace(replacement.Key, replacement.Value);
-                }
-                control.Text = text;
+                control.Text = ApplyReplacements(text, replacements);
             }
             foreach (Control child in control.Controls)
             {
