@@ -71,15 +71,25 @@ namespace MigrationTool.Tests
                 Assert.Equal(100, tool.Progress.progressBar.Value);
                 Assert.False(tool.Progress.Visible);
             });
+            File.Delete(ChecksumFile);
+            Write(CommonAppData("2010") + "/Cfg/x.ini", "x");
+            Environment.SetEnvironmentVariable("TESTSTAND_CFG_DIR", Path.Combine(Root, "Elsewhere"));
             Gui.Run(gui =>
             {
                 Tool tool = new Tool(gui);
+                tool.Select(Source2019);
+                gui.Answer = text => { Call(tool.Progress.backButton, "OnClick", EventArgs.Empty); return DialogResult.OK; };
                 tool.Versions.NextButton.PerformClick();
-                tool.Progress.backButton.PerformClick();
                 gui.Until(() => tool.Versions.Visible, "the version dialog");
                 Assert.False(tool.Progress.Visible);
                 Assert.False(tool.Main.Visible);
                 Assert.Equal(0, tool.Progress.progressBar.Value);
+                gui.Answer = text => DialogResult.OK;
+                tool.Scan("2010" + Bitness);
+                gui.Until(() => gui.Messages.Count == 3, "the relocated Cfg warning");
+                Assert.Equal("The checksum file " + Checksum2010File + " is missing. The utility cannot tell which files changed since install.", gui.Messages[1]);
+                Assert.Equal("Unknown", tool.Cell("CommonAppData/Cfg/x.ini", SinceInstallColumn));
+                Assert.Contains("It is not inside the folders this utility migrates:\n    " + CommonAppData("2010") + "\n\n", gui.Messages[2]);
             });
         }
 
@@ -109,19 +119,6 @@ namespace MigrationTool.Tests
                 string pane = ((RichTextBox)Get(tool.Main, "mInstructionsRichTextBox")).Text;
                 Assert.Contains("C2021\nFiles:\nTestStandPublic/Components/c.seq\n", pane);
                 Assert.DoesNotContain("C2019", pane);
-            });
-        }
-
-        [Fact]
-        public void Job03_MissingChecksumFileIsReported()
-        {
-            File.Delete(ChecksumFile);
-            Gui.Run(gui =>
-            {
-                Tool tool = new Tool(gui);
-                tool.Scan(Source2019);
-                Assert.Equal("The checksum file " + ChecksumFile + " is missing. The utility cannot tell which files changed since install.", gui.Messages.Single());
-                Assert.Equal("Unknown", tool.Cell("TestStandPublic/Components/new.txt", SinceInstallColumn));
             });
         }
 
@@ -302,7 +299,7 @@ namespace MigrationTool.Tests
         {
             string options = CommonAppData("2010") + "/Cfg/TestStandModelReportOptions.ini";
             Write(options, "Container ReportOptions {\n    String Directory = \"" + CommonAppData("2010") + "/Reports\"\n}\n");
-            Write(Path.Combine(Program.CheckSumDir, "TestStand 4.5.0 Public Files Checksums.txt"), "");
+            Write(Checksum2010File, "");
             Gui.Run(gui =>
             {
                 Tool tool = new Tool(gui);

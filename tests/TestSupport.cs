@@ -92,6 +92,14 @@ namespace MigrationTool.Tests
             }
         }
 
+        public static string Checksum2010File
+        {
+            get
+            {
+                return Path.Combine(Program.CheckSumDir, "TestStand 4.5.0 Public Files Checksums.txt");
+            }
+        }
+
         public static int Run(string fileName, string arguments)
         {
             using (Process process = Process.Start(new ProcessStartInfo(fileName, arguments) { UseShellExecute = false }))
@@ -116,7 +124,7 @@ namespace MigrationTool.Tests
         }
 
         /// <summary>
-        /// Lays out TestStand 2019's customised files, the 2021 folders, the 2019 checksum file and
+        /// Lays out TestStand 2019's customised files, the 2021 folders, the 2019 checksum file (none for 2010) and
         /// the conflicts files of 2021 and 2019, removing what an earlier test left.
         /// </summary>
         public static void Reset()
@@ -155,8 +163,7 @@ namespace MigrationTool.Tests
                 + "<file>TestStandPublic\\Components\\b.seq</file><file>TestStandPublic\\Components\\c.seq</file></files></conflict></conflicts>");
             Write(Path.Combine(Program.CheckSumDir, "TestStand 19.0 Conflicts.xml"), "<conflicts><conflict><description>C2019</description><files>"
                 + "<file>TestStandPublic\\Components\\new.txt</file></files></conflict></conflicts>");
-            Type rootFile = typeof(MigrationToolForm).GetNestedType("TSRootFile", BindingFlags.NonPublic);
-            rootFile.GetField("sCheckSumFilePath", BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, null);
+            File.Delete(Checksum2010File);
         }
 
         public static object Get(object obj, string name)

@@ -633,19 +633,12 @@ namespace MigrationTool
                 return "TestStand " + version.VersionWithoutPatch + bitnessSuffix + " Public Files Checksums.txt";
             }
 
-            private static string sCheckSumFilePath;
-
             public static string CheckSumFilePath
             {
                 get
                 {
-                    if (TSRootFile.sCheckSumFilePath == null)
-                    {
-                        TSRootFile.sCheckSumFilePath = LongPath.Combine(Program.CheckSumDir,
-                            GetChecksumFileName(Program.SourceVersion));
-                    }
-
-                    return TSRootFile.sCheckSumFilePath;
+                    return LongPath.Combine(Program.CheckSumDir,
+                        GetChecksumFileName(Program.SourceVersion));
                 }
             }
 

@@ -446,6 +446,7 @@ namespace MigrationTool
         public MigrationData CreateRootData(ProgressTracker tracker = null, BackgroundWorker worker = null)
         {
             ParseCommandLine();
+            mTopLevelDirectories.Clear();
 
             if (worker != null && worker.CancellationPending)
                 return null;
