@@ -34,6 +34,7 @@ namespace MigrationTool
         /// </summary>
         public void ReportAdditionalProgress(double additionalProgress)
         {
+            double previousTotalProgress = this.totalProgress;
             this.totalProgress += additionalProgress;
 
             if (this.totalProgress > 100.0)
@@ -43,7 +44,7 @@ namespace MigrationTool
 
             if (ProgressReported != null)
             {
-                ProgressReported(this, new ProgressReportedEventArgs(additionalProgress, this.totalProgress));
+                ProgressReported(this, new ProgressReportedEventArgs(this.totalProgress - previousTotalProgress, this.totalProgress));
             }
         }
 

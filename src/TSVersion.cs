@@ -82,9 +82,10 @@ namespace MigrationTool
                             using (var tsVersionKey = tsRegKey.OpenSubKey(tsVersionKeyString))  // subkey name will look something like 4.2.0-49153
                             {
                                 // "Path" value is the path where TS is installed for this version. It
-                                // is needed by the migration tool, so it won't work without it.
+                                // is needed by the migration tool, so it won't work without it, and so is a version,
+                                // from the "Version" value or the subkey name.
                                 // others are nonessential. If parsing them fails, we just don't have a nice name.
-                                if (tsVersionKey.GetValue("Path") != null)
+                                if (tsVersionKey.GetValue("Path") != null && (string)tsVersionKey.GetValue("Version", tsVersionKeyMatch) != "")
                                 {
                                     var version = (string)tsVersionKey.GetValue("Version", tsVersionKeyMatch);  // looks something like, "4.2.0"
                                     var displayVersion = (string)tsVersionKey.GetValue("VersionString", version);    // looks something like, "4.2 SP1 (49153)"

@@ -257,7 +257,8 @@ namespace MigrationTool.Tests
             Assert.Contains("Locals.x = \\\"" + Public(Target) + "/Components\\\" + @\\\"" + Public(Target) + "/Components/c.seq\\\"", step);
             string testExec = File.ReadAllText(CommonAppData(Target) + "/Cfg/TestExec.ini");
             Assert.Contains("String [0] = \"%TestStandPublic%Components/b.seq\"", testExec);
-            Assert.Contains("String [1] = \"%TestStand%Cfg/Types.ini\"", testExec);
+            Assert.Contains("String [1] = \"" + CommonAppData(Target) + "/Cfg/Types.ini\"", testExec);
+            Assert.Contains("String [2] = \"%TestStand%Components/t.ini\"", testExec);
             string report = File.ReadAllText(backup + "/MigrationReport.txt");
             Assert.StartsWith("The migration completed successfully.", report);
             Assert.Contains("Migrated files:\n" + Public(Target) + "/Components/Models/a.txt\n", report);

@@ -19,7 +19,7 @@ namespace MigrationTool.Tests
 {
     /// <summary>
     /// The machine the tests run the tool on: TESTSTAND_ROOT and Mono's registry in a folder of their own,
-    /// TestStand 2021, 2019 and 2010 registered (and 3.5 and 2022, which the tool must leave out).
+    /// TestStand 2021, 2019 and 2010 registered (and 3.5, 2022 and a key with no version, which the tool must leave out).
     /// </summary>
     internal static class TestMachine
     {
@@ -51,6 +51,8 @@ namespace MigrationTool.Tests
             {
                 Run("bash", "\"" + Path.Combine(RepoDir, "stubs", "register-teststand") + "\" " + version);
             }
+            Write(Path.Combine(Root, "registry/LocalMachine/software/national instruments/teststand/dev/values.xml"),
+                "<values><value name=\"Path\" type=\"string\">" + Root + "</value></values>");
         }
 
         public static string Public(string version)
@@ -150,7 +152,8 @@ namespace MigrationTool.Tests
             Write(source + "/Identical/i.txt", "installed");
             Write(CommonAppData(Source2019) + "/Cfg/TestExec.ini", "TestStand Property Object File: PropertyObjectFileType_Generic\n"
                 + "Container TypePalettes {\n    Array Include {\n        String [0] = \"" + source + "/Components/b.seq\"\n"
-                + "        String [1] = \"" + CommonAppData(Source2019) + "/Cfg/Types.ini\"\n    }\n}\n");
+                + "        String [1] = \"" + CommonAppData(Source2019) + "/Cfg/Types.ini\"\n"
+                + "        String [2] = \"" + Root + "/Program Files/National Instruments/TestStand 2019/Components/t.ini\"\n    }\n}\n");
             Write(LocalAppData(Source2019) + "/SeqEdit.xml", "<layout/>");
             Write(target + "/Components/Models/a.txt", "installed");
             File.SetAttributes(target + "/Components/Models/a.txt", FileAttributes.ReadOnly);

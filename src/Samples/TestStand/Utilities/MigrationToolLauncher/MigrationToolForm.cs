@@ -1235,17 +1235,16 @@ namespace MigrationTool
             
             string configSetName = GetRStringFormat("DEFAULT_CONFIGURATION_SET_NAME", Program.SourceVersion);
             
+            PropertyObject rootConfigsObject = null;
             try
             {
 
-                PropertyObject rootConfigsObject = ConfigurationHelper.ReadConfigurationLegacyFormat(Engine, modelFile.FullPath, new Version(Program.SourceVersion.Version));
+                rootConfigsObject = ConfigurationHelper.ReadConfigurationLegacyFormat(Engine, modelFile.FullPath, new Version(Program.SourceVersion.Version));
 
                 WriteConfigurationResult result = ConfigurationHelper.WriteConfiguration(Engine, rootConfigsObject, configSetName, name, optionsType);
 
                 string successText = GetRStringFormat("LEGACY_TO_NEW_MODEL_OPTIONS_MIGRATION_LOG", modelFile.FullPath, configSetName, result.ConfigurationName);
                 migrateInfo.MigratedLegacyConfigurations.AppendLine(successText);
-
-                ReleaseCOMObject(ref rootConfigsObject);
             }
             catch (COMException e)
             {
@@ -1260,6 +1259,10 @@ namespace MigrationTool
                 string failMessage = GetRStringFormat("ERR_NEW_OPTIONS_MIGRATION_FAILED", modelFile.FullPath, configSetName, name, e.Message);
                 migrateInfo.ErrorMigratingLegacyConfigurations.AppendLine(failMessage);
                 mHandledErrorMigrating = true;
+            }
+            finally
+            {
+                ReleaseCOMObject(ref rootConfigsObject);
             }
             
             if (redirect)
@@ -1286,7 +1289,7 @@ namespace MigrationTool
                     bool dirty = false;
 
                     var ndslNgDir = AppendSeparatorIfNeeded(GetPublicDirectory(Program.TargetVersion));
-                    var tsNgDir = AppendSeparatorIfNeeded(engine.GetTestStandPath(TestStandPaths.CommonAppData));
+                    var tsNgDir = AppendSeparatorIfNeeded(GetTSFolderFromRegsitry(Program.TargetVersion.RegistryVersionKey));
 
                     var keysAndFormattedPaths = new[]
                     {
@@ -1312,7 +1315,7 @@ namespace MigrationTool
 
                                     if (oldPath.StartsWith(item.Item1, StringComparison.OrdinalIgnoreCase))
                                     {
-                                        var newPath = new StringBuilder(oldPath).Replace(item.Item1, item.Item2, 0, item.Item1.Length).ToString();
+                                        var newPath = item.Item2 + oldPath.Substring(item.Item1.Length);
                                         list.SetValStringByOffset(i, 0, newPath);
                                         dirty = true;
                                     }
@@ -1326,6 +1329,8 @@ namespace MigrationTool
                         file2.IncChangeCount();
                         file2.SaveFileIfModified(false);
                     }
+
+                    ReleaseCOMObject(ref file2);
                 }
             }
         }
