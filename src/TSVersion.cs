@@ -85,9 +85,13 @@ namespace MigrationTool
                                 // is needed by the migration tool, so it won't work without it, and so is a version,
                                 // from the "Version" value or the subkey name.
                                 // others are nonessential. If parsing them fails, we just don't have a nice name.
-                                if (tsVersionKey.GetValue("Path") != null && (string)tsVersionKey.GetValue("Version", tsVersionKeyMatch) != "")
+                                if (tsVersionKey.GetValue("Path") != null)
                                 {
                                     var version = (string)tsVersionKey.GetValue("Version", tsVersionKeyMatch);  // looks something like, "4.2.0"
+                                    if (version.Length == 0)
+                                    {
+                                        continue; // neither the "Version" value nor the subkey name gives a version to compare.
+                                    }
                                     var displayVersion = (string)tsVersionKey.GetValue("VersionString", version);    // looks something like, "4.2 SP1 (49153)"
 
                                     var newVersion = new TSVersion(version, displayVersion, tsVersionKeyString, bIs64Bit);
