@@ -194,7 +194,7 @@ namespace MigrationTool
         }
 
 
-        public string InstallaitonVersion
+        public string InstallationVersion
         {
             get
             {

@@ -217,7 +217,7 @@ namespace MigrationTool
                         if (Parent != null)
                         {
                             Parent.RefreshCheckStateFromChildren();
-                            Parent.ComputerFolderAndParentFolderStatuses();
+                            Parent.ComputeFolderAndParentFolderStatuses();
                         }
                     }
                 }
@@ -448,13 +448,13 @@ namespace MigrationTool
                 }
             }
 
-            public void ComputerFolderAndParentFolderStatuses()
+            public void ComputeFolderAndParentFolderStatuses()
             {
                 if (!IsFolder) return;
 
                 ComputeFolderStatusFromImmediateChildren();
                 if (Parent != null)
-                    Parent.ComputerFolderAndParentFolderStatuses();
+                    Parent.ComputeFolderAndParentFolderStatuses();
             }
 
             public void ComputeFolderStatusFromImmediateChildren()

@@ -161,7 +161,7 @@ namespace MigrationTool
         private static string GetPublicDirectory(TSVersion version)
         {
             IntPtr outPath;
-            GetTestStandPublicDirectory(version.VersionForUniquification, version.InstallaitonVersion, version.Is64Bit, out outPath);
+            GetTestStandPublicDirectory(version.VersionForUniquification, version.InstallationVersion, version.Is64Bit, out outPath);
             return DevBuildSourcePathFixup(MarshalAndFreeOutBstr(outPath), version);
         }
 
@@ -189,7 +189,7 @@ namespace MigrationTool
         private static string GetCfgDir(TSVersion version)
         {
             IntPtr outPath;
-            GetConfigDirectory(version.VersionForUniquification, version.InstallaitonVersion, version.Is64Bit, out outPath);
+            GetConfigDirectory(version.VersionForUniquification, version.InstallationVersion, version.Is64Bit, out outPath);
             return DevBuildSourcePathFixup(MarshalAndFreeOutBstr(outPath), version);
         }
 
@@ -670,7 +670,7 @@ namespace MigrationTool
             mFileTree.RootObject = data;
         }
 
-        private string GetTSFolderFromRegsitry(string keyName)
+        private string GetTSFolderFromRegistry(string keyName)
         {
             using (Microsoft.Win32.RegistryKey localMachine = Microsoft.Win32.RegistryKey.OpenBaseKey(Microsoft.Win32.RegistryHive.LocalMachine, Microsoft.Win32.RegistryView.Registry32))
             using (Microsoft.Win32.RegistryKey key = localMachine.OpenSubKey(keyName))
@@ -686,8 +686,8 @@ namespace MigrationTool
         {
             mOldAbsPaths.Clear();
             mNewAbsPaths.Clear();
-            mOldAbsPaths.Add(GetTSFolderFromRegsitry(Program.SourceVersion.RegistryVersionKey));
-            mNewAbsPaths.Add(GetTSFolderFromRegsitry(Program.TargetVersion.RegistryVersionKey));
+            mOldAbsPaths.Add(GetTSFolderFromRegistry(Program.SourceVersion.RegistryVersionKey));
+            mNewAbsPaths.Add(GetTSFolderFromRegistry(Program.TargetVersion.RegistryVersionKey));
             foreach (TSFile file in root.Files)
             {
                 mOldAbsPaths.Add(file.FullPath);
@@ -1276,7 +1276,7 @@ namespace MigrationTool
             return path;
         }
 
-        private void ReplaceTypePalettlePathsWithMacros(TSFile file)
+        private void ReplaceTypePalettePathsWithMacros(TSFile file)
         {
             // Replace absolute paths in the type palette include and exclude lists with path macros.
             if (file.FileName.Equals("TestExec.ini", StringComparison.OrdinalIgnoreCase) || file.FileName.Equals("TypePalettes.cfg", StringComparison.OrdinalIgnoreCase)) 
@@ -1289,7 +1289,7 @@ namespace MigrationTool
                     bool dirty = false;
 
                     var ndslNgDir = AppendSeparatorIfNeeded(GetPublicDirectory(Program.TargetVersion));
-                    var tsNgDir = AppendSeparatorIfNeeded(GetTSFolderFromRegsitry(Program.TargetVersion.RegistryVersionKey));
+                    var tsNgDir = AppendSeparatorIfNeeded(GetTSFolderFromRegistry(Program.TargetVersion.RegistryVersionKey));
 
                     var keysAndFormattedPaths = new[]
                     {
@@ -1344,7 +1344,7 @@ namespace MigrationTool
             if (redirect)
                 RedirectAbsolutePaths(file.DestinationPath, migrateInfo);
 
-            ReplaceTypePalettlePathsWithMacros(file);
+            ReplaceTypePalettePathsWithMacros(file);
 
 
 
