@@ -522,21 +522,21 @@ namespace MigrationTool
                return cur;
             }
 
-            public static void ApplyToAll<T>(TSFile file, FunctionToApply<T> Func, T value)
+            public static void ApplyToAll<T>(TSFile file, FunctionToApply<T> func, T value)
             {
-                Func(file, value);
+                func(file, value);
                 foreach (TSFile child in file.Files)
                 {
-                    ApplyToAll(child, Func, value);
+                    ApplyToAll(child, func, value);
                 }
             }
 
-            public static void ApplyToAll(TSFile file, FunctionToApply Func)
+            public static void ApplyToAll(TSFile file, FunctionToApply func)
             {
-                Func.Invoke(file);
+                func.Invoke(file);
                 foreach (TSFile child in file.Files)
                 {
-                    ApplyToAll(child, Func);
+                    ApplyToAll(child, func);
                 }
             }
 
@@ -909,19 +909,19 @@ namespace MigrationTool
                     case ColumnIDs.MigrationAction:
                         if (File.ConvertableLegacyModelFile)
                         {
-                            string comboString = MigrationToolForm.MainForm.GetRString("MIGRATION_ACTION_TO_NEW");
+                            string newString = MigrationToolForm.MainForm.GetRString("MIGRATION_ACTION_TO_NEW");
                             string legacyString = MigrationToolForm.MainForm.GetRString("MIGRATION_ACTION_TO_LEGACY");
 
                             string bothString = MigrationToolForm.MainForm.GetRString("MIGRATION_ACTION_BOTH");
-                            TIWDropListArgs ComboArgs = new TIWDropListArgs(new ValuePair[]
+                            TIWDropListArgs comboArgs = new TIWDropListArgs(new ValuePair[]
                             {
                                 new ValuePair(bothString, TSConvertableLegacyModelFile.ModelOptionsMigrationAction.Both),
-                                new ValuePair(comboString, TSConvertableLegacyModelFile.ModelOptionsMigrationAction.MigrateToNew),
+                                new ValuePair(newString, TSConvertableLegacyModelFile.ModelOptionsMigrationAction.MigrateToNew),
                                 new ValuePair(legacyString, TSConvertableLegacyModelFile.ModelOptionsMigrationAction.CopyToLegacy)
 
                             });
 
-                            return new NationalInstruments.TestStand.TSDotNetControls.VariableComboBoxInputWindowEx(createStruct, ComboArgs, new TIWElementArgs(0, 1, 0));
+                            return new NationalInstruments.TestStand.TSDotNetControls.VariableComboBoxInputWindowEx(createStruct, comboArgs, new TIWElementArgs(0, 1, 0));
                         }
                         break;
                 }

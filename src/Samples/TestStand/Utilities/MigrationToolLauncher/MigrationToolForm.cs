@@ -977,8 +977,8 @@ namespace MigrationTool
                     if (objFile != null)
                     {
                         TypeUsageList typeUsageList = objFile.TypeUsageList;
-                        int NumTypes = typeUsageList.NumTypes;
-                        for (int j = 0; j < NumTypes; ++j)
+                        int numTypes = typeUsageList.NumTypes;
+                        for (int j = 0; j < numTypes; ++j)
                         {
                             PropertyObject typeDef = typeUsageList.GetTypeDefinition(j);
                             bool localChangesMade = false;
@@ -1288,26 +1288,26 @@ namespace MigrationTool
                 {
                     bool dirty = false;
 
-                    var ndslNgDir = AppendSeparatorIfNeeded(GetPublicDirectory(Program.TargetVersion));
-                    var tsNgDir = AppendSeparatorIfNeeded(GetTSFolderFromRegistry(Program.TargetVersion.RegistryVersionKey));
+                    var targetPublicDir = AppendSeparatorIfNeeded(GetPublicDirectory(Program.TargetVersion));
+                    var targetInstallDir = AppendSeparatorIfNeeded(GetTSFolderFromRegistry(Program.TargetVersion.RegistryVersionKey));
 
                     var keysAndFormattedPaths = new[]
                     {
-                        new Tuple<string, string>(ndslNgDir, "%TestStandPublic%"),
-                        new Tuple<string, string>(tsNgDir, "%TestStand%"),
+                        new Tuple<string, string>(targetPublicDir, "%TestStandPublic%"),
+                        new Tuple<string, string>(targetInstallDir, "%TestStand%"),
                     };
 
-                    var file2 = MainForm.ReadPropertyObjectFile(file.DestinationPath);
+                    var paletteFile = MainForm.ReadPropertyObjectFile(file.DestinationPath);
 
                     foreach (string listName in new[] { "Include", "Exclude" })
                     {
                         string path = "TypePalettes." + listName;
-                        if (file2.Data.Exists(path, 0))
+                        if (paletteFile.Data.Exists(path, 0))
                         {
-                            var list = file2.Data.GetPropertyObject(path, 0);
-                            int includeCount = list.GetNumElements(); 
+                            var list = paletteFile.Data.GetPropertyObject(path, 0);
+                            int elementCount = list.GetNumElements(); 
 
-                            for (int i = 0; i < includeCount; i++)
+                            for (int i = 0; i < elementCount; i++)
                             {
                                 foreach (var item in keysAndFormattedPaths)
                                 {
@@ -1326,11 +1326,11 @@ namespace MigrationTool
 
                     if (dirty)
                     {                            
-                        file2.IncChangeCount();
-                        file2.SaveFileIfModified(false);
+                        paletteFile.IncChangeCount();
+                        paletteFile.SaveFileIfModified(false);
                     }
 
-                    ReleaseCOMObject(ref file2);
+                    ReleaseCOMObject(ref paletteFile);
                 }
             }
         }
