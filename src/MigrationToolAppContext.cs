@@ -6,7 +6,6 @@ using NationalInstruments.TestStand.Interop.UI;
 using NationalInstruments.TestStand.TSUtils;
 using NationalInstruments.TestStand.Utility;
 using Win32Interop;
-using MigrationTool;
 
 namespace MigrationTool
 {

@@ -6,7 +6,6 @@ using NationalInstruments.TestStand.Interop.API;
 using NationalInstruments.TestStand.TSUtils;
 using NationalInstruments.TestStand.Utility;
 using Microsoft.Win32;
-using MigrationTool;
 using Win32Interop;
 
 namespace MigrationTool

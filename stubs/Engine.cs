@@ -49,8 +49,7 @@ namespace NationalInstruments.TestStand.Interop.API
 
     public enum TestStandPaths
     {
-        CommonAppData = 0,
-        Utility1DLL = 1
+        CommonAppData = 0
     }
 
     public enum TokenCode
@@ -554,10 +553,6 @@ namespace NationalInstruments.TestStand.Interop.API
 
         public string GetTestStandPath(TestStandPaths path)
         {
-            if (path != TestStandPaths.CommonAppData)
-            {
-                return AppDomain.CurrentDomain.BaseDirectory;
-            }
             IntPtr folder;
             GetTestStandCommonAppDataDirectory("2021" + (Environment.Is64BitProcess ? " (64-bit)" : " (32-bit)"), out folder);
             string commonAppData = Marshal.PtrToStringBSTR(folder);

@@ -394,7 +394,7 @@ namespace MigrationTool
                                 {
                                     MigrationToolForm mainForm = MigrationToolForm.MainForm;
 
-                                    string msg = (mainForm.GetRStringFormat("ERROR_PARSING_PROPERTY_OBJECT_FILE", FullPath, e.Message));
+                                    string msg = mainForm.GetRStringFormat("ERROR_PARSING_PROPERTY_OBJECT_FILE", FullPath, e.Message);
                                     string warning = mainForm.GetRString("WARNING");
                                     MessageBox.Show(mainForm, msg, mainForm.Caption + ":  " + warning, MessageBoxButtons.OK, MessageBoxIcon.Exclamation);
                                 }
@@ -761,8 +761,6 @@ namespace MigrationTool
                         }
                         break;
                     case ColumnIDs.MigrationAction:
-                        Engine engine = MigrationToolForm.MainForm.Engine;
-
                         // Don't display a migration action string if file is not checked
                         if (File.CheckState == CheckState.Unchecked)
                         {
@@ -788,8 +786,6 @@ namespace MigrationTool
                         {                           
                             if (File.FileExistsInTarget)
                             {
-                                string dllPath = engine.GetTestStandPath(TestStandPaths.Utility1DLL);
-                                
                                 if (File.IsFolder && LongDirectory.Exists(File.DestinationPath))
                                 {
                                     return MigrationToolForm.MainForm.GetRString("COPY");
@@ -1022,8 +1018,6 @@ namespace MigrationTool
 
             public void SetExpandedState(ExpandedState state)
             {
-                var numChildren = this.GetNumChildren();
-
                 foreach (var expandedChildState in state.ExpandedChildren)
                 {
                     MigrationData child = GetChildByFile(expandedChildState.File);

@@ -1147,10 +1147,8 @@ namespace MigrationTool
             }
             finally
             {
-                bool migratedModelFiles = false;
-
                 bool migratedFiles = AddMigratedFilesToReport(migrateInfo.MigratedFiles, "RT_MIGRATED_FILES");
-                migratedModelFiles = AddMigratedFilesToReport(migrateInfo.MigratedLegacyConfigurations, "RT_MIGRATED_CONFIGURATIONS");
+                bool migratedModelFiles = AddMigratedFilesToReport(migrateInfo.MigratedLegacyConfigurations, "RT_MIGRATED_CONFIGURATIONS");
 
                 if (migratedModelFiles)
                     mReportText.AppendLine("\r\n" + GetRString("RT_MIGRATED_CONFIGURATIONS_HELP"));
@@ -1271,7 +1269,7 @@ namespace MigrationTool
 
         private static string AppendSeparatorIfNeeded(string path)
         {
-            if (!path.EndsWith(LongPath.DirectorySeparatorChar.ToString() ?? "", StringComparison.Ordinal))
+            if (!path.EndsWith(LongPath.DirectorySeparatorChar.ToString(), StringComparison.Ordinal))
                 path = path + LongPath.DirectorySeparatorChar;
             return path;
         }
