@@ -6,7 +6,7 @@ using static MigrationTool.Tests.TestMachine;
 namespace MigrationTool.Tests
 {
     /// <summary>
-    /// The rules the jobs rest on.
+    /// The rules the tool's work rests on.
     /// </summary>
     public class RuleTests
     {

@@ -12,19 +12,19 @@ using static MigrationTool.Tests.TestMachine;
 namespace MigrationTool.Tests
 {
     /// <summary>
-    /// One test a job of ../shared/jobs.md, through the tool as Program and MigrationToolAppContext join it.
+    /// What a user does with the tool, one test each, through the tool as Program and MigrationToolAppContext join it.
     /// </summary>
-    public class JobTests
+    public class UsageTests
     {
         private const int CheckBoxColumn = 0, FilesColumn = 1, SinceInstallColumn = 2, ActionColumn = 3, ConflictsColumn = 4;
 
-        public JobTests()
+        public UsageTests()
         {
             Reset();
         }
 
         [Fact]
-        public void Job01_VersionDialogListsVersionsFrom2010To2021NewestFirst()
+        public void VersionDialogListsVersionsFrom2010To2021NewestFirst()
         {
             Gui.Run(gui =>
             {
@@ -37,7 +37,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job01_NoSourceVersionSaysSoAndEnds()
+        public void NoSourceVersionSaysSoAndEnds()
         {
             var registered = TSVersion.SupportedSourceVersions.ToList();
             TSVersion.SupportedSourceVersions.Clear();
@@ -57,7 +57,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job02_NextShowsProgressUntilTheMainWindowAndBackReturns()
+        public void NextShowsProgressUntilTheMainWindowAndBackReturns()
         {
             Gui.Run(gui =>
             {
@@ -94,7 +94,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job03_MainWindowShowsStatusActionsConflictsAndDefaultChecks()
+        public void MainWindowShowsStatusActionsConflictsAndDefaultChecks()
         {
             Gui.Run(gui =>
             {
@@ -123,7 +123,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job04_HideUnmodifiedFilesSwitchesTreesKeepingSelectionAndExpansion()
+        public void HideUnmodifiedFilesSwitchesTreesKeepingSelectionAndExpansion()
         {
             Gui.Run(gui =>
             {
@@ -147,7 +147,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job05_CheckingFilesAndFoldersUpdatesMixedStateActionsAndConflicts()
+        public void CheckingFilesAndFoldersUpdatesMixedStateActionsAndConflicts()
         {
             Gui.Run(gui =>
             {
@@ -169,7 +169,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job06_ContextMenuAndCtrlCCopyPathsAndExploreStartsExplorer()
+        public void ContextMenuAndCtrlCCopyPathsAndExploreStartsExplorer()
         {
             string bin = Path.Combine(Root, "bin");
             Write(Path.Combine(bin, "explorer"), "#!/bin/sh\necho \"$@\" > \"" + bin + "/explorer.log\"\n");
@@ -203,7 +203,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job07_BrowseButtonPutsTheChosenFolderInTheTextBox()
+        public void BrowseButtonPutsTheChosenFolderInTheTextBox()
         {
             Gui.Run(gui =>
             {
@@ -228,7 +228,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job08_MigrateBacksUpCopiesRedirectsAndReports()
+        public void MigrateBacksUpCopiesRedirectsAndReports()
         {
             string longName = new string('x', 200) + ".txt";
             Write(Public(Target) + "/" + longName, "long");
@@ -267,7 +267,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job08_MigrationRefusalsAndProcessModelWarning()
+        public void MigrationRefusalsAndProcessModelWarning()
         {
             Write(Public(Source2019) + "/Components/SequentialModel.seq", "model");
             string sleeper = Path.Combine(Root, "SeqEdit");
@@ -296,7 +296,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job09_Legacy2010ReportOptionsConvertIntoResultProcessing()
+        public void Legacy2010ReportOptionsConvertIntoResultProcessing()
         {
             string options = CommonAppData("2010") + "/Cfg/TestStandModelReportOptions.ini";
             Write(options, "Container ReportOptions {\n    String Directory = \"" + CommonAppData("2010") + "/Reports\"\n}\n");
@@ -323,7 +323,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job10_ComputeCheckSumsWritesTheChecksumFileAndEnds()
+        public void ComputeCheckSumsWritesTheChecksumFileAndEnds()
         {
             string toolDir = Path.Combine(Root, "tool");
             Directory.CreateDirectory(Path.Combine(toolDir, "bin"));
@@ -369,7 +369,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job11_RelocatedCfgFolderIsNamedInAWarning()
+        public void RelocatedCfgFolderIsNamedInAWarning()
         {
             string elsewhere = Path.Combine(Root, "Elsewhere", "Cfg");
             Environment.SetEnvironmentVariable("TESTSTAND_CFG_DIR", elsewhere);
@@ -391,7 +391,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job12_HelpButtonsAndF1AskForTopic9960()
+        public void HelpButtonsAndF1AskForTopic9960()
         {
             Gui.Run(gui =>
             {
@@ -408,7 +408,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job13_CancelOrClosingAnyWindowEndsTheProgram()
+        public void CancelOrClosingAnyWindowEndsTheProgram()
         {
             Gui.Run(gui =>
             {
@@ -436,7 +436,7 @@ namespace MigrationTool.Tests
         }
 
         [Fact]
-        public void Job14_EveryWindowTextIsTranslatedWithTheVersionsFilledIn()
+        public void EveryWindowTextIsTranslatedWithTheVersionsFilledIn()
         {
             Gui.Run(gui =>
             {
