@@ -1044,7 +1044,7 @@ namespace MigrationTool
             return str.Substring(2, str.Length - 3);
         }
 
-        private string QuotesUnescapedString(string str)
+        private string AddQuotesToUnescapedString(string str)
         {
             return "@\"" + str + "\"";
         }
@@ -1092,7 +1092,7 @@ namespace MigrationTool
                                 {
                                     if (tok == TokenCode.FormattedString)
                                     {
-                                        tokenUnescapedText = QuotesUnescapedString(tokenUnescapedText);
+                                        tokenUnescapedText = AddQuotesToUnescapedString(tokenUnescapedText);
                                     }
                                     else
                                     {
@@ -1546,9 +1546,9 @@ namespace MigrationTool
 
         private MigrationAnalysis AnalyzeMigration(TSFile rootFile, MigrationAnalysis analysis)
         {
-            List<string> localDefaultFileNames = new List<string>();
-            bool seqDeleted = false;
-            bool dll2Deleted = false;
+            List<string> standardModelPaths = new List<string>();
+            bool modelSupportSeqMigrated = false;
+            bool modelSupport2DllMigrated = false;
             foreach (TSFile file in rootFile.ActiveViewFiles)
             {
                 if (file.CheckState == CheckState.Unchecked)
@@ -1557,16 +1557,16 @@ namespace MigrationTool
                 if (!file.IsFolder)
                 {
                     if (file.FileName.Equals("ModelSupport.seq", StringComparison.OrdinalIgnoreCase))
-                        seqDeleted = true;
+                        modelSupportSeqMigrated = true;
                     else if (file.FileName.Equals("ModelSupport2.dll", StringComparison.OrdinalIgnoreCase))
-                        dll2Deleted = true;
+                        modelSupport2DllMigrated = true;
                     else
                     {
                         foreach (string standardModelName in Program.StandardProcessModelFileNames)
                         {
                             if (file.FileName.Equals(standardModelName, StringComparison.OrdinalIgnoreCase))
                             {
-                                localDefaultFileNames.Add(file.RelativePath);
+                                standardModelPaths.Add(file.RelativePath);
                                 break;
                             }
                         }
@@ -1578,9 +1578,9 @@ namespace MigrationTool
                 }
             }
 
-            if (localDefaultFileNames.Count > 0 && (!dll2Deleted || !seqDeleted))
+            if (standardModelPaths.Count > 0 && (!modelSupport2DllMigrated || !modelSupportSeqMigrated))
             {
-                analysis.DefaultProcessModelsWithoutSupportFiles.AddRange(localDefaultFileNames);
+                analysis.DefaultProcessModelsWithoutSupportFiles.AddRange(standardModelPaths);
             }
 
             return analysis;
@@ -1588,7 +1588,7 @@ namespace MigrationTool
 
         private bool DisplayAnalysis(MigrationAnalysis analysis)
         {
-            bool displayProceedQuestion = true;
+            bool proceed = true;
             if (analysis.DefaultProcessModelsWithoutSupportFiles.Count > 0)
             {
                 StringBuilder warning = new StringBuilder();
@@ -1597,9 +1597,9 @@ namespace MigrationTool
                 warning.AppendLine(GetRStringFormat("WARN_NAME_PROCESS_MODEL", filenames));
                 warning.AppendLine();
                 warning.AppendLine(GetRString("CONTINUE_PROMPT"));
-                displayProceedQuestion = MessageBox.Show(warning.ToString(), Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
+                proceed = MessageBox.Show(warning.ToString(), Caption, MessageBoxButtons.YesNo, MessageBoxIcon.Warning) == DialogResult.Yes;
             }
-            return displayProceedQuestion;
+            return proceed;
         }
 
         private List<TSFile> GetSelectedFiles()
